@@ -1,0 +1,19 @@
+namespace Talrinix.Optimizely.AIAssistant.Models;
+
+/// <summary>
+/// A quick instruction for editors, for one area of the assistant.
+/// </summary>
+public class InstructionsDTO
+{
+    public string Name { get; set; } = "";
+
+    public string ShortDescription { get; set; } = "";
+
+    public string Instruction { get; set; } = "";
+
+    public Enums.InstructionArea Area { get; set; }
+
+    public Enums.InstructionType Type { get; set; }
+
+    public string Username { get; set; } = "";
+}
