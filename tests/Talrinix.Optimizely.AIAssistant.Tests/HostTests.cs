@@ -23,7 +23,6 @@ public class HostTests
             .WithStreamServerTransport(toServer.Reader.AsStream(), toClient.Writer.AsStream())
             .AddAssistantTools();
         using var host = builder.Build();
-        _ = TestSite.Services;
         await host.StartAsync();
 
         await using var client = await McpClient.CreateAsync(new StreamClientTransport(toServer.Writer.AsStream(), toClient.Reader.AsStream()));

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using EPiServer.ServiceLocation;
 using Microsoft.Extensions.Configuration;
@@ -28,11 +29,14 @@ public static class TestSite
     public static IServiceProvider Services => Provider.Value;
 
     /// <summary>
+    /// Starts the site before any test calls a tool.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Start() => _ = Provider.Value;
+
+    /// <summary>
     /// A tool result as the MCP server hands it on: serialized to JSON.
     /// </summary>
-    public static JsonElement Json(object? result)
-    {
-        _ = Services;
-        return JsonSerializer.SerializeToElement(result, new JsonSerializerOptions(JsonSerializerDefaults.Web));
-    }
+    public static JsonElement Json(object? result) =>
+        JsonSerializer.SerializeToElement(result, new JsonSerializerOptions(JsonSerializerDefaults.Web));
 }
