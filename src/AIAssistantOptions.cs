@@ -10,4 +10,10 @@ public class AIAssistantOptions
     public bool DisableImageAssetPane { get; set; }
 
     public string? ImageModel { get; set; }
+
+    /// <summary>
+    /// The folder of the site's AI instruction files (Category/Name[.language].md), relative to the
+    /// app's base directory unless rooted; they override the add-on's embedded ones with the same key.
+    /// </summary>
+    public string? InstructionsFolder { get; set; }
 }

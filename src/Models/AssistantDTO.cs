@@ -5,6 +5,11 @@ namespace Talrinix.Optimizely.AIAssistant.Models;
 /// </summary>
 public class AssistantDTO
 {
+    /// <summary>
+    /// The record's identity in the Dynamic Data Store; empty until it is first saved.
+    /// </summary>
+    public Guid Id { get; set; }
+
     public string Name { get; set; } = "";
 
     public string ShortDescription { get; set; } = "";
