@@ -17,7 +17,7 @@ public static class SiteStartup
     public static IServiceCollection AddSite(this IServiceCollection services, IConfiguration configuration, string siteJsonPath)
     {
         services.AddCms(siteJsonPath, typeof(SiteStartup).Assembly);
-        services.AddSingleton<IHttpContextAccessor>(new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new(PrincipalInfo.CurrentPrincipal) } });
+        services.AddSingleton<IHttpContextAccessor>(new SignedInUser { HttpContext = new DefaultHttpContext { User = new(PrincipalInfo.CurrentPrincipal) } });
         services.AddAIAssistant(configuration);
         return services;
     }
@@ -38,4 +38,13 @@ public static class SiteStartup
                     return new CallToolResult { IsError = true, Content = [new TextContentBlock { Text = ex.Message }] };
                 }
             }));
+
+    /// <summary>
+    /// The HTTP context of the site's signed-in user, the same for every call (the framework's
+    /// accessor keeps it per async flow).
+    /// </summary>
+    private sealed class SignedInUser : IHttpContextAccessor
+    {
+        public HttpContext? HttpContext { get; set; }
+    }
 }

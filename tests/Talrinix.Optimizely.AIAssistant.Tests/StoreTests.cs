@@ -11,13 +11,6 @@ namespace Talrinix.Optimizely.AIAssistant.Tests;
 
 public class StoreTests
 {
-    /// <summary>
-    /// Gives this test's flow the signed-in user: the host's HttpContextAccessor keeps it in an
-    /// AsyncLocal, seen only by the flow that built the test site.
-    /// </summary>
-    public StoreTests() =>
-        TestSite.Services.GetRequiredService<IHttpContextAccessor>().HttpContext ??= new DefaultHttpContext { User = new(PrincipalInfo.CurrentPrincipal) };
-
     private static AssistantStore Assistants => TestSite.Services.GetRequiredService<AssistantStore>();
 
     private static InstructionStore QuickInstructions => TestSite.Services.GetRequiredService<InstructionStore>();
