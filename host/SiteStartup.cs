@@ -1,6 +1,7 @@
 using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Protocol;
@@ -18,6 +19,7 @@ public static class SiteStartup
     {
         services.AddCms(siteJsonPath, typeof(SiteStartup).Assembly);
         services.AddSingleton<IHttpContextAccessor>(new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = new(PrincipalInfo.CurrentPrincipal) } });
+        services.AddSingleton<IChatClient, AIModel.StandInChatClient>();
         services.AddAIAssistant(configuration);
         return services;
     }

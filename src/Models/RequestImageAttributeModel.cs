@@ -10,4 +10,6 @@ public class RequestImageAttributeModel
     public string? question { get; set; }
 
     public string? languageCode { get; set; }
+
+    public string? answer { get; set; }
 }
