@@ -29,8 +29,8 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
     /// </summary>
     internal class PropertyUpdate
     {
-        public string PropertyName { get; set; }
-        public object Value { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("propertyName")] public string PropertyName { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("value")] public object Value { get; set; }
     }
 
     /// <summary>
