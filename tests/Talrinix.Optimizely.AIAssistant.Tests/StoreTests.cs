@@ -1,5 +1,3 @@
-using EPiServer.Security;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Talrinix.Optimizely.AIAssistant.Enums;
