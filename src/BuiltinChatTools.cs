@@ -1165,6 +1165,12 @@ private static object GetPropertyInstructions(PropertyData prop, string type, bo
                     return new { type = "tool", error = true, text = $"You do not have permission to update personal assistant '{currentName}'. Only the creator can modify it." };
                 }
 
+                // Organization assistants are shared, so only admins can update them
+                if (assistant.Type == "Organization" && !EPiServer.Security.PrincipalInfo.HasAdminAccess)
+                {
+                    return new { type = "tool", error = true, text = $"You do not have permission to update organization assistant '{currentName}'. Only admins can modify it." };
+                }
+
                 // Check if new name conflicts with existing assistant
                 if (!string.IsNullOrEmpty(newName) && newName != currentName)
                 {
@@ -1236,6 +1242,12 @@ private static object GetPropertyInstructions(PropertyData prop, string type, bo
                 if (instructionDto.Type == Enums.InstructionType.Personal && instructionDto.Username != currentUsername)
                 {
                     return new { type = "tool", error = true, text = $"You do not have permission to update personal instruction '{currentName}'. Only the creator can modify it." };
+                }
+
+                // Organization instructions are shared, so only admins can update them
+                if (instructionDto.Type == Enums.InstructionType.Organization && !EPiServer.Security.PrincipalInfo.HasAdminAccess)
+                {
+                    return new { type = "tool", error = true, text = $"You do not have permission to update organization instruction '{currentName}'. Only admins can modify it." };
                 }
 
                 // Check if new name conflicts with existing instruction

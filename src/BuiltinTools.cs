@@ -94,7 +94,7 @@ public static class BuiltinTools
         RequestModel inputModel)
     {
         //If a name other than "this" is given, search by name
-        if (obj != "this" && !string.IsNullOrEmpty(obj))
+        if (!string.Equals(obj, "this", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(obj))
         {
             return GetContentByName(obj);
         }
@@ -342,8 +342,9 @@ public static class BuiltinTools
         // Also search assets directories for images
         CollectImagesFromAssets(allContent);
 
-        // Apply filtering by access and content type, then sort by save date descending
-        var filteredContent = allContent
+        // Apply filtering by access and content type, then sort by save date descending; an item
+        // found by more than one of the searches above is listed once
+        var filteredContent = allContent.DistinctBy(c => c.ContentLink)
             .Where(c => CanAccessContent(c) && MatchesContentTypeFilter(c, contentType))
             .OrderByDescending(c => GetContentSaveDate(c))
             .Take(maxResults);
@@ -598,7 +599,7 @@ public static class BuiltinTools
                 name = name,
                 contentId = content.ContentLink.ID,
                 contentType = typeName,
-                contentTypeCategory = content is PageData && content is not BlockData ? "Page" : "Block",
+                contentTypeCategory = content is PageData && content is not BlockData ? "Page" : content is ImageData ? "Image" : "Block",
                 lastChanged = saveDate.ToString("yyyy-MM-dd HH:mm:ss")
             };
 

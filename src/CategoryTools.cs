@@ -754,9 +754,10 @@ public static class CategoryTools
         List<string> categoryIdentifiers;
         try
         {
-            // The input must be a JSON array of strings, such as ["News", "5"]. A null literal or
-            // an empty array both count as no categories.
-            categoryIdentifiers = System.Text.Json.JsonSerializer.Deserialize<List<string>>(categoriesJson) ?? [];
+            // The input must be a JSON array of strings or numbers, such as ["News", 5]; a number
+            // is taken as its text. A null literal or an empty array both count as no categories.
+            categoryIdentifiers = System.Text.Json.JsonSerializer.Deserialize<List<System.Text.Json.JsonElement>>(categoriesJson)?
+                .Select(c => c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetRawText() : c.GetString()!).ToList() ?? [];
             
             if (categoryIdentifiers.Count == 0)
             {

@@ -24,8 +24,8 @@ public static class DisplayOptionTools
     [ToolScope(ToolScope.Toolset, "UITools")]
     public static object GetAvailableDisplayOptions(RequestModel? context = null)
     {
-        // Any exception while resolving or reading the options falls through to the catch block,
-        // not only an empty registry, and produces a zero-count result instead of an error.
+        // Any exception while resolving or reading the options falls through to the catch block
+        // and produces a zero-count result whose note gives the error.
         try
         {
             // Get DisplayOptions service
@@ -53,13 +53,13 @@ public static class DisplayOptionTools
                 }
             };
         }
-        catch
+        catch (Exception ex)
         {
             return new
             {
                 totalDisplayOptions = 0,
                 displayOptions = Array.Empty<object>(),
-                note = "No display options are registered in this CMS instance. Display options are configured in Startup.cs."
+                note = $"The display options could not be read: {ex.Message} Display options are configured in Startup.cs."
             };
         }
     }

@@ -104,19 +104,13 @@ public static class Helper
 
         var version = versions.FirstOrDefault(v => v.ContentLink.WorkID == workid);
 
-        // Switches to a version in the requested language in two cases: when no work id was given
+        // Switches to a version in the chosen culture in two cases: when no work id was given
         // and the match has no language branch, or when a language was given and the match is in
         // another one. For example, 123 with language sv gives workid 0; if no listed version has
         // WorkID 0, version is null and the first sv version is taken.
         if (((workid == 0) && string.IsNullOrEmpty(version?.LanguageBranch)) || (!string.IsNullOrEmpty(language) && (!string.IsNullOrEmpty(version?.LanguageBranch) && (version?.LanguageBranch != language))))
         {
-            version = versions.FirstOrDefault(v => v.LanguageBranch == language);
-        }
-        // Reloads the content at the chosen version's link so that the returned content matches
-        // the returned version.
-        if (content.ContentLink.WorkID != version?.ContentLink.WorkID && version?.ContentLink != null)
-        {
-            ContentRepository.Value.TryGet(version?.ContentLink, out content);
+            version = versions.FirstOrDefault(v => v.LanguageBranch == versionCulture?.Name);
         }
 
         // As a last resort, takes the first listed version, so version is null only when the
@@ -124,6 +118,13 @@ public static class Helper
         if (version == null)
         {
             version = versions.FirstOrDefault();
+        }
+
+        // Reloads the content at the chosen version's link so that the returned content matches
+        // the returned version.
+        if (content.ContentLink.WorkID != version?.ContentLink.WorkID && version?.ContentLink != null)
+        {
+            ContentRepository.Value.TryGet(version?.ContentLink, out content);
         }
 
         return (content, version, versionCulture);

@@ -151,7 +151,7 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
                 // SkipValidation lets the branch save with just its name set even if required
                 // fields are still empty; the returned reference is the one sent in refreshContext
                 // so the editor view can switch to the new language.
-                var contentLink = ContentRepository.Value.Save(newContent, EPiServer.DataAccess.SaveAction.ForceNewVersion | EPiServer.DataAccess.SaveAction.ForceCurrentVersion | EPiServer.DataAccess.SaveAction.SkipValidation | EPiServer.DataAccess.SaveAction.DelayedPublish, EPiServer.Security.AccessLevel.Edit);
+                var contentLink = ContentRepository.Value.Save(newContent, EPiServer.DataAccess.SaveAction.ForceNewVersion | EPiServer.DataAccess.SaveAction.ForceCurrentVersion | EPiServer.DataAccess.SaveAction.SkipValidation, EPiServer.Security.AccessLevel.Edit);
                 return new
                 {
                     type = "tool",
@@ -221,9 +221,10 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
             DateTime? scheduledDate = null;
             if (!string.IsNullOrEmpty(scheduledPublishDate))
             {
-                // RoundtripKind keeps the kind given in the text: '2024-12-31T10:00:00Z' parses as
-                // UTC, while a value without an offset stays unspecified.
-                if (!DateTime.TryParse(scheduledPublishDate, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsedDate))
+                // A UTC marker or offset in the text is converted to local time, so
+                // '2024-12-31T10:00:00Z' compares rightly with DateTime.Now below, while a value
+                // without an offset is taken as local time.
+                if (!DateTime.TryParse(scheduledPublishDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedDate))
                 {
                     throw new Exception($"Invalid scheduled publish date format. Expected ISO 8601 format (e.g., '2024-12-31T10:00:00'), got: '{scheduledPublishDate}'");
                 }

@@ -263,6 +263,7 @@ namespace EPiServer.Core
                 SaveAction.Publish => VersionStatus.Published,
                 SaveAction.Schedule => VersionStatus.DelayedPublish,
                 SaveAction.Unpublish => VersionStatus.PreviouslyPublished,
+                _ when action.HasFlag(SaveAction.DelayedPublish) => VersionStatus.DelayedPublish,
                 _ => VersionStatus.CheckedOut
             };
 

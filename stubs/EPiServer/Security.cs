@@ -49,4 +49,9 @@ public static class PrincipalInfo
     /// The signed-in user; the site JSON names it, and the host sets it at start.
     /// </summary>
     public static IPrincipal CurrentPrincipal { get; set; } = new GenericPrincipal(new GenericIdentity(""), []);
+
+    /// <summary>
+    /// Whether the signed-in user is an administrator: in the WebAdmins or Administrators role.
+    /// </summary>
+    public static bool HasAdminAccess => CurrentPrincipal.IsInRole("WebAdmins") || CurrentPrincipal.IsInRole("Administrators");
 }

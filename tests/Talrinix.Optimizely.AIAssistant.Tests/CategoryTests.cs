@@ -46,6 +46,8 @@ public class CategoryTests
         Assert.Equal(["News"], removed.GetProperty("categories").EnumerateArray().Select(c => c.GetString()));
         var replaced = TestSite.Json(CategoryTools.SetContentCategories(saved, "[\"Developers\"]"));
         Assert.Equal("Replaced all categories with: Developers. Content 'Careers' now has 1 categories (was 1).", replaced.GetProperty("text").GetString());
+        var byNumber = TestSite.Json(CategoryTools.AddContentCategories(saved, "[4, \"News\"]"));
+        Assert.Equal(["Developers", "Products", "News"], byNumber.GetProperty("categories").EnumerateArray().Select(c => c.GetString()));
 
         var empty = Assert.Throws<Exception>(() => CategoryTools.SetContentCategories("22", "[]"));
         Assert.Contains("No categories provided", empty.Message);

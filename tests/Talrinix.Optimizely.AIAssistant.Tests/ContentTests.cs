@@ -73,6 +73,7 @@ public class ContentTests
         Assert.Equal(["ArticlePage", "StandardPage"], Types("7days", "page"));
         Assert.Equal(["EditorialBlock", "TeaserBlock"], Types("7days", "block"));
         Assert.Equal(["ImageFile"], Types("7days", "image"));
+        Assert.Single(GetLatestPublishedContent("7days", "image"));
         Assert.Equal(["ArticlePage"], Types("7days", "articlepage"));
         Assert.Equal(2, GetLatestPublishedContent("7days", "all", 2).Count());
     }

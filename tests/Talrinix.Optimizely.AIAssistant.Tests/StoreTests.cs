@@ -46,7 +46,7 @@ public class StoreTests
     {
         BuiltinChatTools.CreateAssistant("Rename me", "Old", "Old prompt");
 
-        Assert.Equal("Renamed", TestSite.Json(BuiltinChatTools.UpdateAssistant("Rename me", "Renamed", sortOrder: 7)).GetProperty("assistant").GetProperty("name").GetString());
+        Assert.Equal("Renamed", TestSite.Json(TestSite.AsAdmin(() => BuiltinChatTools.UpdateAssistant("Rename me", "Renamed", sortOrder: 7))).GetProperty("assistant").GetProperty("name").GetString());
         Assert.Null(Assistants.GetByName("Rename me"));
         var renamed = Assert.Single(Assistants.GetAll(), a => a.Name == "Renamed");
         Assert.Equal(("Old", "Old prompt", 7), (renamed.ShortDescription, renamed.Instructions, renamed.SortOrder));
@@ -58,13 +58,30 @@ public class StoreTests
         BuiltinChatTools.CreateAssistant("Taken", "One", "One");
         BuiltinChatTools.CreateAssistant("Free", "Two", "Two");
         Assert.Contains("already exists", Text(BuiltinChatTools.CreateAssistant("Taken", "Again", "Again")));
-        Assert.Contains("already exists", Text(BuiltinChatTools.UpdateAssistant("Free", "Taken")));
+        Assert.Contains("already exists", Text(TestSite.AsAdmin(() => BuiltinChatTools.UpdateAssistant("Free", "Taken"))));
         Assert.Equal("Type must be either 'Organization' or 'Personal'", Text(BuiltinChatTools.CreateAssistant("Team helper", "x", "x", "Team")));
         Assert.Single(Assistants.GetAll(), a => a.Name == "Taken");
 
         Assert.StartsWith("Invalid instruction area", Text(BuiltinChatTools.CreateQuickInstruction("Bad area", "x", "x", "Everywhere")));
         Assert.StartsWith("Invalid instruction type", Text(BuiltinChatTools.CreateQuickInstruction("Bad type", "x", "x", "Chat", "Team")));
         Assert.DoesNotContain(QuickInstructions.GetAll(), i => i.Name.StartsWith("Bad "));
+    }
+
+    [Fact]
+    public void OnlyAdminsUpdateOrganizationAssistantsAndInstructions()
+    {
+        BuiltinChatTools.CreateAssistant("Shared prompt", "Shared", "Original");
+        BuiltinChatTools.CreateQuickInstruction("Shared guide", "x", "Original");
+
+        Assert.Contains("do not have permission", Text(BuiltinChatTools.UpdateAssistant("Shared prompt", instructions: "Changed")));
+        Assert.Contains("do not have permission", Text(BuiltinChatTools.UpdateQuickInstruction("Shared guide", instruction: "Changed")));
+        Assert.Equal("Original", Assistants.GetByName("Shared prompt")!.Instructions);
+        Assert.Equal("Original", QuickInstructions.GetAll().Single(i => i.Name == "Shared guide").Instruction);
+
+        TestSite.AsAdmin(() => BuiltinChatTools.UpdateAssistant("Shared prompt", instructions: "Changed"));
+        TestSite.AsAdmin(() => BuiltinChatTools.UpdateQuickInstruction("Shared guide", instruction: "Changed"));
+        Assert.Equal("Changed", Assistants.GetByName("Shared prompt")!.Instructions);
+        Assert.Equal("Changed", QuickInstructions.GetAll().Single(i => i.Name == "Shared guide").Instruction);
     }
 
     [Fact]
@@ -96,11 +113,11 @@ public class StoreTests
         BuiltinChatTools.CreateQuickInstruction("Area change", "x", "Text");
         BuiltinChatTools.CreateQuickInstruction("Area other", "x", "Text");
 
-        Assert.Equal("Translation", TestSite.Json(BuiltinChatTools.UpdateQuickInstruction("Area change", "Area changed", area: "Translation")).GetProperty("instruction").GetProperty("area").GetString());
+        Assert.Equal("Translation", TestSite.Json(TestSite.AsAdmin(() => BuiltinChatTools.UpdateQuickInstruction("Area change", "Area changed", area: "Translation"))).GetProperty("instruction").GetProperty("area").GetString());
         var saved = Assert.Single(QuickInstructions.GetAll(), i => i.Name.StartsWith("Area change"));
         Assert.Equal(("Area changed", InstructionArea.Translation), (saved.Name, saved.Area));
-        Assert.StartsWith("Invalid instruction area", Text(BuiltinChatTools.UpdateQuickInstruction("Area changed", area: "Everywhere")));
-        Assert.Contains("already exists", Text(BuiltinChatTools.UpdateQuickInstruction("Area changed", "Area other")));
+        Assert.StartsWith("Invalid instruction area", Text(TestSite.AsAdmin(() => BuiltinChatTools.UpdateQuickInstruction("Area changed", area: "Everywhere"))));
+        Assert.Contains("already exists", Text(TestSite.AsAdmin(() => BuiltinChatTools.UpdateQuickInstruction("Area changed", "Area other"))));
     }
 
     [Fact]

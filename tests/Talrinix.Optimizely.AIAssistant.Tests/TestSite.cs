@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
+using System.Security.Principal;
 using System.Text.Json;
+using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,6 +35,23 @@ public static class TestSite
     /// </summary>
     [ModuleInitializer]
     internal static void Start() => _ = Provider.Value;
+
+    /// <summary>
+    /// Makes one call as the signed-in user with the WebAdmins role as well.
+    /// </summary>
+    public static T AsAdmin<T>(Func<T> call)
+    {
+        var user = PrincipalInfo.CurrentPrincipal;
+        PrincipalInfo.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(user.Identity!.Name!), ["WebEditors", "WebAdmins"]);
+        try
+        {
+            return call();
+        }
+        finally
+        {
+            PrincipalInfo.CurrentPrincipal = user;
+        }
+    }
 
     /// <summary>
     /// A tool result as the MCP server hands it on: serialized to JSON.

@@ -20,16 +20,18 @@ public class VersionTests
         var versions = Versions("6");
         var english = versions.Single(v => v.LanguageBranch == "en");
 
-        // An id alone: the published content, the first listed version and its language.
+        // An id alone: the master language's version, the content at it and its language.
         var (content, version, culture) = Helper.GetContentAndVersion("6", null, null);
         Assert.Equal("About us", content!.Name);
-        Assert.Equal(versions[0].ContentLink, version!.ContentLink);
+        Assert.Equal((english.ContentLink, english.ContentLink), (version!.ContentLink, content.ContentLink));
         Assert.Equal("en", culture!.Name);
 
-        // The request's language loads the content in it; a language argument also picks that
-        // language's version and reloads the content at it.
+        // The request's language loads the content in it and picks that language's version, as a
+        // language argument does; the content is reloaded at the version.
         (content, _, culture) = Helper.GetContentAndVersion("6", null, new RequestModel { Lang = "sv" });
         Assert.Equal(("Om oss", "sv"), (content!.Name, culture!.Name));
+        (content, version, _) = Helper.GetContentAndVersion("6", null, new RequestModel { Lang = "en" });
+        Assert.Equal((english.ContentLink, english.ContentLink), (version!.ContentLink, content!.ContentLink));
         (content, version, _) = Helper.GetContentAndVersion("6", "sv", new RequestModel { Lang = "en" });
         Assert.Equal(("Om oss", "sv"), (content!.Name, version!.LanguageBranch));
         Assert.Equal(version.ContentLink, content.ContentLink);
@@ -39,6 +41,11 @@ public class VersionTests
         Assert.Equal(english.ContentLink, version!.ContentLink);
         (content, version, culture) = Helper.GetContentAndVersion("http://localhost:5000/sv/om-oss/", "sv", null);
         Assert.Equal(("Om oss", "sv"), (content!.Name, culture!.Name));
+
+        // A work id that is not listed falls back to the first listed version, with the content at it.
+        (content, version, _) = Helper.GetContentAndVersion("6_99999", "sv", null);
+        Assert.Equal(versions[0].ContentLink, version!.ContentLink);
+        Assert.Equal(version.ContentLink, content!.ContentLink);
 
         var missing = Assert.Throws<Exception>(() => Helper.GetContentAndVersion("999", "sv", null));
         Assert.StartsWith("Could not find content with ID: 999 for language 'Swedish'", missing.Message);
