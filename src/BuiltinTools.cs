@@ -144,31 +144,31 @@ public static class BuiltinTools
             //If not resolved as a url, search by page name
             if (string.IsNullOrEmpty(contextID))
             {
-                      // Prepare the search parameters targeting the PageName.
-            var startPage = ContentReference.StartPage;
+                // Prepare the search parameters targeting the PageName.
+                var startPage = ContentReference.StartPage;
 
-            var criteria = new PropertyCriteriaCollection
-            {
-                new PropertyCriteria
+                var criteria = new PropertyCriteriaCollection
                 {
-                    Name = "PageName",
-                    Type = PropertyDataType.String,
-                    Condition = EPiServer.Filters.CompareCondition.Like,
-                    Value = obj
+                    new PropertyCriteria
+                    {
+                        Name = "PageName",
+                        Type = PropertyDataType.String,
+                        Condition = EPiServer.Filters.CompareCondition.Like,
+                        Value = obj
+                    }
+                };
+
+                var pages = PageCriteriaQueryService.Value.FindPagesWithCriteria(startPage, criteria);
+
+                if (!pages.Any())
+                {
+                    throw new Exception($"Could not find {obj}");
                 }
-            };
-  
-            var pages = PageCriteriaQueryService.Value.FindPagesWithCriteria(startPage, criteria);
 
-            if (!pages.Any())
-            {
-                throw new Exception($"Could not find {obj}");
-            }
-
-            contextID = pages.FirstOrDefault()?.ContentLink.ID.ToString();
+                contextID = pages.FirstOrDefault()?.ContentLink.ID.ToString();
             }
         }
-      
+
         var pageRef = new ContentReference(contextID);
 
         // Check if the user has sufficient rights to read the content
@@ -491,8 +491,7 @@ public static class BuiltinTools
             if (!ContentReference.IsNullOrEmpty(content?.ContentLink))
             {
                 // Get more recent version if available
-                var contentVersionRepository = new Lazy<IContentVersionRepository>(() =>
-                    ServiceLocator.Current.GetInstance<IContentVersionRepository>()).Value;
+                var contentVersionRepository = ServiceLocator.Current.GetInstance<IContentVersionRepository>();
 
                 var versions = contentVersionRepository.List(content.ContentLink);
                 var latestVersion = versions.OrderByDescending(v => v.Saved).FirstOrDefault();
