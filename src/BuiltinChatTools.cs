@@ -132,12 +132,10 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
             BuiltinTools.CheckReadPermissions(content.ContentLink);
 
             // Use the actual version being returned, not the latest version
-            var command = "tool";
-            var message = $"Opening {content.Name} (version {version.ContentLink.WorkID})";
             return new 
             {
-                type = command,
-                text = message,
+                type = "tool",
+                text = $"Opening {content.Name} (version {version.ContentLink.WorkID})",
                 commands = new[]
                 {
                     new
@@ -232,7 +230,7 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
                 versionInfos.Add(versionInfo);
             }
 
-            object toolResult = new
+            return new
             {
                 contentId = contentid,
                 contentName = content.Name,
@@ -241,7 +239,6 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
                 totalVersionsReturned = versionInfos.Count,
                 versions = versionInfos
             };
-            return toolResult;
         }
 
 
@@ -392,7 +389,7 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
                 {
                     continue;
                 }
-                var isAIIIgnored = propertyInfo.GetCustomAttribute<AIIgnore>() != null;
+                var isAIIgnored = propertyInfo.GetCustomAttribute<AIIgnore>() != null;
                 // Get Display attribute for nice name and help text
                 var displayAttr = propertyInfo.GetCustomAttribute<DisplayAttribute>();
                 // Get AIAssistant attribute for instructions
@@ -434,9 +431,9 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
 
 
                 // Get simple type name
-                var typename = GetType(prop.PropertyValueType);
+                var typename = GetSimpleTypeName(prop.PropertyValueType);
 
-                var instructions = GetPropertyInstructions(prop, typename, isAIIIgnored, allowedTypes);
+                var instructions = GetPropertyInstructions(prop, typename, isAIIgnored, allowedTypes);
                 string jsonSchema = null;
 
                 // Serialize value using converter if available
@@ -451,7 +448,7 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
                     jsonSchema = converter.GetJsonSchema(propertyInfo);
                 }
 
-                var propertyInfo_obj = new
+                propertyInfos.Add(new
                 {
                     name = prop.Name,
                     displayName = displayAttr?.Name ?? prop.TranslateDisplayName(),
@@ -463,13 +460,11 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
                     isHtml,
                     isCultureSpecific = isLanguageSpecific,
                     allowedTypes,
-                    value = includeContent && !isAIIIgnored ? value : null
-                };
-
-                propertyInfos.Add(propertyInfo_obj);
+                    value = includeContent && !isAIIgnored ? value : null
+                });
             }
 
-            object result = new
+            return new
             {
                 contentType = content.GetOriginalType().Name,
                 contentId = version.ContentLink,
@@ -483,53 +478,51 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
                 urlSegment,
                 properties = propertyInfos
             };
-
-            return result;
         }
 
         /// <summary>
         /// Gets the simple type name of a property value type, unwrapping nullable types.
         /// </summary>
         /// <param name="propertyValueType"></param>
-       private static string GetType(Type propertyValueType)
-{
-    if (propertyValueType.Name.StartsWith("Nullable"))
-    {
-        var nullableType = propertyValueType.GetGenericArguments();
-        if (nullableType.Length > 0)
-            return nullableType[0].Name;
-    }
-    return propertyValueType.Name;
-}
-
-private static object GetPropertyInstructions(PropertyData prop, string type, bool isAIIIgnored, List<string> allowedTypes)
-{
-    if (isAIIIgnored) return "The property can not be read or updated";
-    if (prop.Name == "PageLink") return "The property does not allow update";
-
-    switch (type)
-    {
-        case "ContentReference":
-            return "Update with contentId or contentLink (string value)"
-                + (allowedTypes != null && allowedTypes.Any()
-                    ? ", can only be updated with allowedTypes: " + string.Join(",", allowedTypes)
-                    : "");
-        case "XhtmlString":
-            return "Update with a html formated string";
-        case "ContentArea":
+        private static string GetSimpleTypeName(Type propertyValueType)
+        {
+            if (propertyValueType.Name.StartsWith("Nullable"))
             {
-                var rtn = "Update with array of content IDs (e.g., [\"123\", \"456\"]) or objects with id, tag, and roles for personalization " +
-                    "(e.g., [{\"id\":\"123\",\"tag\":\"main\",\"roles\":[\"Authenticated\"]}])";
-                var at = allowedTypes != null && allowedTypes.Any()
-                    ? ", can only contain these types: " + string.Join(", ", allowedTypes) : "";
-                return rtn + at + ". NOTE: Visitor groups are NOT supported - use roles instead. Use [] to clear.";
+                var nullableType = propertyValueType.GetGenericArguments();
+                if (nullableType.Length > 0)
+                    return nullableType[0].Name;
             }
-        case "Boolean":
-            return "Update with a string value \"true\" or \"false\"";
-        default:
-            return "Update with a string";
-    }
-}
+            return propertyValueType.Name;
+        }
+
+        private static object GetPropertyInstructions(PropertyData prop, string type, bool isAIIgnored, List<string> allowedTypes)
+        {
+            if (isAIIgnored) return "The property can not be read or updated";
+            if (prop.Name == "PageLink") return "The property does not allow update";
+
+            switch (type)
+            {
+                case "ContentReference":
+                    return "Update with contentId or contentLink (string value)"
+                        + (allowedTypes != null && allowedTypes.Any()
+                            ? ", can only be updated with allowedTypes: " + string.Join(",", allowedTypes)
+                            : "");
+                case "XhtmlString":
+                    return "Update with a html formated string";
+                case "ContentArea":
+                    {
+                        var instructions = "Update with array of content IDs (e.g., [\"123\", \"456\"]) or objects with id, tag, and roles for personalization " +
+                            "(e.g., [{\"id\":\"123\",\"tag\":\"main\",\"roles\":[\"Authenticated\"]}])";
+                        var allowedTypesNote = allowedTypes != null && allowedTypes.Any()
+                            ? ", can only contain these types: " + string.Join(", ", allowedTypes) : "";
+                        return instructions + allowedTypesNote + ". NOTE: Visitor groups are NOT supported - use roles instead. Use [] to clear.";
+                    }
+                case "Boolean":
+                    return "Update with a string value \"true\" or \"false\"";
+                default:
+                    return "Update with a string";
+            }
+        }
 
         private static string GetStatusDescription(VersionStatus status)
         {
