@@ -788,16 +788,21 @@ public static class BuiltinCreateChatTools
                         updatedProperties = updatedProperties
                     },
 
-                    commands = new[]{
-                    new{
-                        // The refreshContext command carries the saved reference and the culture
-                        // name, for example 'sv', so the caller can reload the newly saved draft.
-                        name= "refreshContext",
-            payload= new 
-                {
-                    contentId= savedLink,
-                    language= culture.Name
-                }}}};
+                    commands = new[]
+                    {
+                        new
+                        {
+                            // The refreshContext command carries the saved reference and the culture
+                            // name, for example 'sv', so the caller can reload the newly saved draft.
+                            name = "refreshContext",
+                            payload = new
+                            {
+                                contentId = savedLink,
+                                language = culture.Name
+                            }
+                        }
+                    }
+                };
             }
             catch (Exception ex)
             {
@@ -835,7 +840,7 @@ public static class BuiltinCreateChatTools
     [Description("Creates a standalone CMS block in an asset folder or a page/block's local assets and saves it as a draft. For shared blocks: use location='folder' with global library ID. For 'for this page' blocks: use location='contentAssets' with the page/block ID (asset folder auto-creates). Use GetAssetFolderInfo() and GetAvailableBlockTypes() first to determine the right location and see available block types.")]
     [ToolScope(ToolScope.AIChat, "Create")]
     public static object CreateBlock(
-            [Description("For 'folder': asset folder ID or global library ID. For 'contentAssets': page/block ID (asset folder auto-creates)")]
+        [Description("For 'folder': asset folder ID or global library ID. For 'contentAssets': page/block ID (asset folder auto-creates)")]
         string parentContentId,
         [Description("The content type ID of the block to create")]
         int contentTypeId,
@@ -1057,14 +1062,18 @@ public static class BuiltinCreateChatTools
                         addedToContentArea = false,
                         updatedProperties = updatedProperties
                     },
-                    commands = new[]{
-                    new{
-                        name= "refreshContext",
-            payload= new 
-                {
-                    contentId= savedLink,
-                    language= culture.Name
-                }}}
+                    commands = new[]
+                    {
+                        new
+                        {
+                            name = "refreshContext",
+                            payload = new
+                            {
+                                contentId = savedLink,
+                                language = culture.Name
+                            }
+                        }
+                    }
                 };
             }
             catch (Exception ex)
@@ -1314,8 +1323,8 @@ public static class BuiltinCreateChatTools
 
         try
         {
-            var categoryName = GetBaseTypeName(contentType);
-            return categoryName.Equals("PageData", StringComparison.OrdinalIgnoreCase);
+            var baseTypeName = GetBaseTypeName(contentType);
+            return baseTypeName.Equals("PageData", StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
@@ -1334,8 +1343,8 @@ public static class BuiltinCreateChatTools
 
         try
         {
-            var categoryName = GetBaseTypeName(contentType);
-            return categoryName.Equals("BlockData", StringComparison.OrdinalIgnoreCase);
+            var baseTypeName = GetBaseTypeName(contentType);
+            return baseTypeName.Equals("BlockData", StringComparison.OrdinalIgnoreCase);
         }
         catch
         {

@@ -17,8 +17,9 @@ namespace Talrinix.Optimizely.AIAssistant.Tools;
 [McpServerToolType]
 public static class VisitorGroupTools
 {
-    private static readonly Lazy<IVisitorGroupRepository> VisitorGroupRepository =  new(() => ServiceLocator.Current.GetInstance<IVisitorGroupRepository>());
-        [McpServerTool(Name = "GetAllVisitorGroups")]
+    private static readonly Lazy<IVisitorGroupRepository> VisitorGroupRepository = new(() => ServiceLocator.Current.GetInstance<IVisitorGroupRepository>());
+
+    [McpServerTool(Name = "GetAllVisitorGroups")]
     [Description("Get all visitor groups configured in Optimizely CMS. Returns visitor group names, IDs, and descriptions. Use this to find available visitor groups for content personalization and targeting.")]
     [ToolScope(ToolScope.Toolset, "VisitorGroups")]
     public static object GetAllVisitorGroups(RequestModel? context = null)
