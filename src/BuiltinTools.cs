@@ -99,7 +99,7 @@ public static class BuiltinTools
             return GetContentByName(obj);
         }
 
-        if (inputModel != null && inputModel.ContentId != null && TryGetContentWithCulture(inputModel.ContentId, inputModel?.Lang, out var content))
+        if (inputModel != null && inputModel.ContentId != null && TryGetContentWithCulture(inputModel.ContentId, inputModel.Lang, out var content))
         {
             // Check if the user has sufficient rights to read the content
             CheckReadPermissions(content.ContentLink);

@@ -58,7 +58,7 @@ public static class Helper
         // 123 or an unparsable suffix leaves it at 0.
         if (contentReference.Contains("_"))
         {
-            _ = int.TryParse(contentReference?.Split('_')?.LastOrDefault(), out workid);
+            _ = int.TryParse(contentReference.Split('_').LastOrDefault(), out workid);
         }
 
         CultureInfo? versionCulture = null;

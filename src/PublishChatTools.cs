@@ -113,7 +113,7 @@ namespace Talrinix.Optimizely.AIAssistant.Tools
 
             // Only the content is used from the helper's tuple; version and culture are discarded
             // because the branch is made from the unversioned reference below.
-            var (sourceContent, _, culture) = Helper.GetContentAndVersion(contentid, sourceCultureInfo?.Name, context);
+            var (sourceContent, _, _) = Helper.GetContentAndVersion(contentid, sourceCultureInfo?.Name, context);
             if (sourceContent == null)
             {
                 var langInfo = sourceCultureInfo != null ? $" in language '{sourceCultureInfo.DisplayName}'" : "";
